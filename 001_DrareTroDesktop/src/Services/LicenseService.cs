@@ -24,6 +24,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
     /// Endpoints are formed by appending /activate or /deactivate to this base.
     /// </summary>
     private const string BaseUrl = "https://www.license-server.example/api/license";
+    private readonly string _baseUrl;
     private readonly HttpClient _httpClient;
     private readonly JsonSerializerOptions _jsonOptions;
 
@@ -32,6 +33,8 @@ public sealed class LicenseService : ILicenseService, IDisposable
         // The client is owned by this service and lives until Dispose, so all license calls share
         // one connection pool.
         _httpClient = new HttpClient { Timeout = RequestTimeout };
+        // DRARETRO_LICENSE_URL, where set, points the service at another license server.
+        _baseUrl = Environment.GetEnvironmentVariable("DRARETRO_LICENSE_URL") ?? BaseUrl;
         _jsonOptions = new JsonSerializerOptions
         {
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
@@ -51,12 +54,12 @@ public sealed class LicenseService : ILicenseService, IDisposable
             };
 
             var response = await _httpClient.PostAsJsonAsync(
-                $"{BaseUrl}/activate", request, _jsonOptions);
+                $"{_baseUrl}/activate", request, _jsonOptions);
 
             // The status code is not checked here; error statuses are expected to carry a JSON
             // body with a reason, and a body that is not JSON ends in the general catch as
             // "unknown_error".
-            var apiResponse = await response.Content.ReadFromJsonAsync<LicenseApiResponse>(_jsonOptions);
+            var apiResponse = await response.Content.ReadFromJsonAsync<LicenseActivationResponse>(_jsonOptions);
 
             if (apiResponse == null)
                 return LicenseActivationResponse.Error("invalid_response");
@@ -99,13 +102,13 @@ public sealed class LicenseService : ILicenseService, IDisposable
             };
 
             var response = await _httpClient.PostAsJsonAsync(
-                $"{BaseUrl}/deactivate", request, _jsonOptions);
+                $"{_baseUrl}/deactivate", request, _jsonOptions);
 
             // Unlike activation, deactivation needs both a success status and a success body;
             // every failure, network errors included, is reported only as false.
             if (!response.IsSuccessStatusCode) return false;
 
-            var apiResponse = await response.Content.ReadFromJsonAsync<LicenseApiResponse>(_jsonOptions);
+            var apiResponse = await response.Content.ReadFromJsonAsync<LicenseActivationResponse>(_jsonOptions);
             return apiResponse?.IsSuccess == true;
         }
         catch

@@ -108,7 +108,7 @@ public partial class ActivationViewModel : ObservableObject
                 // activation.
                 config.LicenseKey = LicenseKey.Trim().ToUpperInvariant();
                 config.LicenseEmail = Email.Trim();
-                config.LicenseStatus = LicenseStatus.Active;
+                config.LicenseStatus = LicenseStatus.Licensed;
                 // A missing activation id is saved as an empty string, never as null.
                 config.ActivationId = response.ActivationId ?? string.Empty;
                 config.MaxMachines = response.MaxMachines;

@@ -304,7 +304,7 @@ public partial class SettingsViewModel : ObservableObject
             if (success)
             {
                 // Clear license info
-                _config.LicenseStatus = LicenseStatus.Unknown;
+                _config.LicenseStatus = LicenseStatus.Unlicensed;
                 // Only the activation is cleared. LicenseEmail and LicenseKey stay in the saved
                 // config.
                 _config.ActivationId = string.Empty;
