@@ -10,9 +10,9 @@ namespace DrareTro.Core.Services;
 public sealed partial class OtpSecurityService
 {
     /// <summary>
-    /// Accepts 4 to 8 ASCII-style digits only, e.g. "1234" or "12345678"; "123" and "12 34" fail.
+    /// Accepts 4 to 8 ASCII digits only, e.g. "1234" or "12345678"; "123", "12 34" and "1234\n" fail.
     /// </summary>
-    [GeneratedRegex(@"^\d{4,8}$")]
+    [GeneratedRegex(@"^[0-9]{4,8}\z")]
     private static partial Regex OtpFormatRegex();
 
     /// <summary>
