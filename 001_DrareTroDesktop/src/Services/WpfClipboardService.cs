@@ -33,9 +33,9 @@ public sealed class WpfClipboardService : IClipboardService
             // Use a timeout to avoid hanging the caller if the UI thread is blocked
             var operation = dispatcher.InvokeAsync(() => SetClipboardText(text));
             // After 2 seconds this returns false, but the queued operation may still run later and
-            // set the clipboard.
-            var status = operation.Wait(TimeSpan.FromSeconds(2));
-            return status == System.Windows.Threading.DispatcherOperationStatus.Completed;
+            // set the clipboard. A write that threw leaves the task faulted, and the wait then
+            // throws into the catch below.
+            return operation.Task.Wait(TimeSpan.FromSeconds(2));
         }
         catch (Exception)
         {
