@@ -58,7 +58,7 @@ public sealed class WpfClipboardService : IClipboardService
                 WpfClipboard.SetText(text);
                 return;
             }
-            catch (ExternalException) when (i < 2)
+            catch (ExternalException)
             {
                 Thread.Sleep(100);
             }
