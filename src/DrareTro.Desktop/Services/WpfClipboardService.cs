@@ -28,7 +28,7 @@ public sealed class WpfClipboardService : IClipboardService
             // Invoking onto a dispatcher that is shutting down would never run, so those cases
             // return early.
             if (dispatcher.HasShutdownStarted || dispatcher.HasShutdownFinished) return false;
-            if (app is App sapp && sapp.IsShuttingDown) return false;
+            if (app is App desktopApp && desktopApp.IsShuttingDown) return false;
 
             // Use a timeout to avoid hanging the caller if the UI thread is blocked
             var operation = dispatcher.InvokeAsync(() => SetClipboardText(text));
