@@ -226,8 +226,8 @@ public sealed class HttpServerHost : IDisposable
             else
             {
                 context.Response.StatusCode = 200;
-                var responseBody = JsonSerializer.Serialize(OtpApiResponse.Success());
-                await context.Response.WriteAsync(responseBody);
+                await context.Response.WriteAsync(
+                    JsonSerializer.Serialize(OtpApiResponse.Success()));
             }
         }
         catch (Exception ex)

@@ -352,12 +352,11 @@ public partial class SettingsViewModel : ObservableObject
         {
             // UseShellExecute must be true on .NET 8 to open a URL with the default browser.
             // Without it, Process.Start tries to run the URL as a program and throws.
-            var psi = new ProcessStartInfo
+            Process.Start(new ProcessStartInfo
             {
                 FileName = "https://www.product-site.example",
                 UseShellExecute = true
-            };
-            Process.Start(psi);
+            });
         }
         catch
         {
